@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 namespace CalleBex
 {
-    public class GarvetiaConfig
+    public static partial class GarvetiaConfig
     {
         #region DataStorage
 
@@ -133,14 +133,11 @@ namespace CalleBex
             SchedulingFlashingStockDemandParam = new Param { Name = "SchedulingFlashingStockDemandParam", Value = "" },
         };
 
-        public Schema Schema = null;
-        public DataStorage DataStorageElement = null;
         /// <summary>
         /// Schema used by LoadParams and SaveParams. It stays null until a load runs, and both
         /// methods do nothing while it is null.
         /// </summary>
         public static Schema DataStorageToWrite = null;
-        public string VendorId = null;
         /// <summary>
         /// Starts empty. Until a document is loaded, every getter resolves through DefaultParams.
         /// </summary>

@@ -46,8 +46,8 @@ namespace CalleBex
                                                  GutterRunEndKind endKind,
                                                  double x, double y, double z)
         {
-            // Any kind other than Start is keyed as "finish" and gets RunParameter 1.
-            string endTag = endKind == GutterRunEndKind.Start ? "start" : "finish";
+            // Any kind other than RunStart is keyed as "finish" and gets RunParameter 1.
+            string endTag = endKind == GutterRunEndKind.RunStart ? "start" : "finish";
             // run must not be null. The key yields one id per run end, for two ids per run.
             string sourceKey = ComponentIdFactory.BuildSourceKey("end", run.Id, endTag);
             return new GutterEndConnector
@@ -55,7 +55,7 @@ namespace CalleBex
                 ParentRunId = run.Id,
                 EndKind      = endKind,
                 X = x, Y = y, Z = z,
-                RunParameter = endKind == GutterRunEndKind.Start ? 0.0 : 1.0,
+                RunParameter = endKind == GutterRunEndKind.RunStart ? 0.0 : 1.0,
                 SourceKey   = sourceKey,
                 ComponentId = ComponentIdFactory.Build(sourceKey)
             };
