@@ -129,7 +129,7 @@ namespace CalleBex
                 }
 
                 var status = GutterEdgeValidator.ValidatePick(roofElem, p1, p2);
-                if (status != GutterEdgeValidationStatus.Ok)
+                if (status != GutterEdgeInvalidReason.None)
                 {
                     result.SkippedEdges++;
                     continue;
