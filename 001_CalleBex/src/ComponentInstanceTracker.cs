@@ -653,9 +653,7 @@ namespace CalleBex
             var rt = c.ComponentType;
             // End pieces face their outgoing leg and all other connectors face their incoming leg.
             // Each falls back to the other leg.
-            if (rt == GutterComponentType.GutterEnd
-                || rt == GutterComponentType.GutterEndLeft
-                || rt == GutterComponentType.GutterEndRight)
+            if (rt == GutterComponentType.GutterEndConnector)
                 return tangentOut ?? tangentIn;
             return tangentIn ?? tangentOut;
         }
@@ -687,7 +685,7 @@ namespace CalleBex
 
                 if (r.Connectors != null)
                 {
-                    foreach (var c in r.Connectors)
+                    foreach (var c in r.Connectors.OfType<GutterConnectorBase>())
                     {
                         if (c == null) continue;
                         var tangent = ComputeConnectorTangent(c, r);

@@ -53,14 +53,15 @@ namespace CalleBex
                 case GutterComponentType.GutterAngleConnector:
                 case GutterComponentType.GutterNegativeAngleConnector:
                 {
-                    bool inner    = c.ComponentType == GutterComponentType.GutterAngleConnector;
+                    // A GutterAngleConnector is the outer (external) corner.
+                    bool isExternal = c.ComponentType == GutterComponentType.GutterAngleConnector;
                     // 90° is used when the component is neither angle connector type.
                     double angle  = (c as GutterAngleConnector)?.AngleDegrees
                                     ?? (c as GutterNegativeAngleConnector)?.AngleDegrees
                                     ?? 90.0;
                     return IsCustomAngle(angle)
-                        ? FamilySymbolLibrary.ResolveGutterCornerCustom(doc, cross, angle, inner)
-                        : FamilySymbolLibrary.ResolveGutterCornerFixed(doc, cross, (int)Math.Round(angle), inner);
+                        ? FamilySymbolLibrary.ResolveGutterCornerCustom(doc, cross, angle, isExternal)
+                        : FamilySymbolLibrary.ResolveGutterCornerFixed(doc, cross, (int)Math.Round(angle), isExternal);
                 }
                 case GutterComponentType.Segment:
                     return FamilySymbolLibrary.ResolveGutterStraight(doc, cross);
@@ -178,15 +179,15 @@ namespace CalleBex
                 // component. The ResolveSymbols map holds no entry for them.
                 if (isAngleConnector)
                 {
-                    bool inner = c.ComponentType == GutterComponentType.GutterAngleConnector;
+                    bool isExternal = c.ComponentType == GutterComponentType.GutterAngleConnector;
                     resolvedAngleDeg = (c as GutterAngleConnector)?.AngleDegrees
                                        ?? (c as GutterNegativeAngleConnector)?.AngleDegrees
                                        ?? 90.0;
                     isCustomAngle = IsCustomAngle(resolvedAngleDeg);
 
                     sym = isCustomAngle
-                        ? FamilySymbolLibrary.ResolveGutterCornerCustom(doc, cross, resolvedAngleDeg, inner)
-                        : FamilySymbolLibrary.ResolveGutterCornerFixed(doc, cross, (int)Math.Round(resolvedAngleDeg), inner);
+                        ? FamilySymbolLibrary.ResolveGutterCornerCustom(doc, cross, resolvedAngleDeg, isExternal)
+                        : FamilySymbolLibrary.ResolveGutterCornerFixed(doc, cross, (int)Math.Round(resolvedAngleDeg), isExternal);
 
                     // Missing corners are listed by angle and also counted as Failed by the check
                     // below.
@@ -501,8 +502,10 @@ namespace CalleBex
                         var sideParam = fi.LookupParameter("Left");
                         if (sideParam != null && !sideParam.IsReadOnly)
                         {
-                            // "Left" is 1 only for a left end; every other end kind writes 0.
-                            if (ec.EndKind == GutterEndKind.Left)
+                            // "Left" is 1 only for the run-start cap: the roof lies left of the run
+                            // direction, so seen from outside the start is the left end. The run-end
+                            // cap writes 0.
+                            if (ec.EndKind == GutterRunEndKind.RunStart)
                             {
                                 try { sideParam.Set(1); } catch { }
                             }
