@@ -19,10 +19,7 @@ namespace CalleBex
         public const string AddonName = "Garvetia - Taksluk";
         public const string UpdateLink = "https://www.gutter-vendor.example/download";
         public const string SupportPageLink = "https://www.gutter-vendor.example/support";
-
-        // ── Plugin trace log ───────────────────────────────────────────────
-        // When false, no trace entries are written for this plugin.
-        public static bool EnableTraceLog = false;
+        public const string CalculatorLink = "https://www.gutter-vendor.example/calculator";
 
         // SQL Server connection settings
         public const string SqlServer = "sqlserver.example";

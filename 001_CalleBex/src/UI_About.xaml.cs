@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CalleBex;
+using static CalleBex.WindowHelper;
 
 namespace CalleBex
 {
@@ -46,6 +47,14 @@ namespace CalleBex
             // DragMove throws if the left button is already released, so a quick click simply does
             // nothing.
             try { this.DragMove(); } catch { }
+        }
+
+        /// <summary>
+        /// Entry point of the ribbon "About" button, called through DrateNex.CoreGlobals.ExecuteExternal.
+        /// </summary>
+        public static void RunExternal(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            new UI_About().ShowDialog();
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DrateNex;
+using static CalleBex.WindowHelper;
 
 namespace CalleBex
 {
@@ -806,7 +807,11 @@ namespace CalleBex
 
             var option = cmbUiLanguage.SelectedItem as Localization.LanguageOption;
             if (option != null)
+            {
                 Localization.LocalizationManager.Instance.SetLanguage(option.CultureName);
+                // The ribbon holds one button set per language, so it switches with the UI.
+                DrateNex.App.ApplyRibbonLanguage(DrateNex.App.IsNorwegianCulture(option.CultureName));
+            }
         }
 
         private void ImgDeveloperUnlock_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -1260,6 +1265,114 @@ namespace CalleBex
             {
                 Autodesk.Revit.UI.TaskDialog.Show(Globals.AppOwnerName ?? "", "Error occured when trying to save configuration.");
             }
+        }
+
+        /// <summary>
+        /// Entry point of the ribbon "Configuration" button, called through
+        /// DrateNex.CoreGlobals.ExecuteExternal. The dialog is modal; on OK its values go into
+        /// GarvetiaConfig.Params, which is saved to the document in one transaction.
+        /// </summary>
+        public static void RunExternal(Autodesk.Revit.UI.ExternalCommandData commandData, ref string message, Autodesk.Revit.DB.ElementSet elements)
+        {
+            Globals.App = commandData.Application;
+            Globals.Docu = commandData.Application.ActiveUIDocument?.Document;
+            Telemetry.TelemetryService.RegisterErrorReporter();
+            GarvetiaConfig.LoadParamsForDocument(Globals.Docu);
+
+            UI_Config dialog = new UI_Config();
+            if (dialog.ShowDialog() != true)
+                return;
+
+            dialog.WriteValuesToParams(GarvetiaConfig.Params);
+            // Without a document the values stay in this session only.
+            if (Globals.Docu == null)
+                return;
+            using (Autodesk.Revit.DB.Transaction t = new Autodesk.Revit.DB.Transaction(Globals.Docu, Globals.AppOwnerName + " - Save Configuration"))
+            {
+                t.Start();
+                GarvetiaConfig.SaveParams();
+                TxTrace.CommitTraced(t);
+            }
+        }
+
+        /// <summary>
+        /// Copies every public value of the dialog into its stored setting. Flags are stored as the
+        /// lowercase text "true" or "false".
+        /// </summary>
+        private void WriteValuesToParams(Params p)
+        {
+            p.DefaultGutterSection = new Param { Name = "DefaultGutterSection", Value = SelectedGutterSection };
+            p.DefaultDownpipeSection = new Param { Name = "DefaultDownpipeSection", Value = SelectedDownpipeSection };
+            p.DefaultMaterial = new Param { Name = "DefaultMaterial", Value = SelectedDefaultMaterial };
+            p.ApplyMaterialByDefault = new Param { Name = "ApplyMaterialByDefault", Value = ApplyMaterialByDefault ? "true" : "false" };
+            p.DefaultHorizontalOffset = new Param { Name = "DefaultHorizontalOffset", Value = DefaultHorizontalOffset };
+            p.DefaultVerticalOffset = new Param { Name = "DefaultVerticalOffset", Value = DefaultVerticalOffset };
+            p.DefaultStartExtension = new Param { Name = "DefaultStartExtension", Value = DefaultStartExtension };
+            p.DefaultEndExtension = new Param { Name = "DefaultEndExtension", Value = DefaultEndExtension };
+            p.DefaultDrainSpacing = new Param { Name = "DefaultDrainSpacing", Value = DefaultDrainSpacing };
+            p.DefaultMinSlope = new Param { Name = "DefaultMinSlope", Value = DefaultMinSlope };
+            p.DefaultGenerateFlashing = new Param { Name = "DefaultGenerateFlashing", Value = GenerateFlashingByDefault ? "true" : "false" };
+            p.DefaultShowBrackets = new Param { Name = "DefaultShowBrackets", Value = ShowBracketsByDefault ? "true" : "false" };
+            p.DefaultSetEqualEndDistanceForBrackets = new Param { Name = "DefaultSetEqualEndDistanceForBrackets", Value = SetEqualEndDistanceForBracketsByDefault ? "true" : "false" };
+            p.DefaultBracketEndDistanceMm = new Param { Name = "DefaultBracketEndDistanceMm", Value = DefaultBracketEndDistanceMm };
+            p.DefaultShowSupportRods = new Param { Name = "DefaultShowSupportRods", Value = ShowSupportRodsByDefault ? "true" : "false" };
+            p.DefaultShowLadderSupport = new Param { Name = "DefaultShowLadderSupport", Value = ShowLadderSupportByDefault ? "true" : "false" };
+
+            p.DefaultFlashingProductId = new Param { Name = "DefaultFlashingProductId", Value = SelectedFlashingProductId };
+            p.DefaultFlashingMaterial = new Param { Name = "DefaultFlashingMaterial", Value = SelectedFlashingMaterial };
+            p.DefaultFlashingFilterThickness = new Param { Name = "DefaultFlashingFilterThickness", Value = SelectedFlashingFilterThickness };
+            p.DefaultFlashingFilterType = new Param { Name = "DefaultFlashingFilterType", Value = SelectedFlashingFilterType };
+            p.DefaultFlashingFilterTopAngle = new Param { Name = "DefaultFlashingFilterTopAngle", Value = SelectedFlashingFilterTopAngle };
+            p.DefaultFlashingFilterHeight = new Param { Name = "DefaultFlashingFilterHeight", Value = SelectedFlashingFilterHeight };
+            p.DefaultFlashingFilterColor = new Param { Name = "DefaultFlashingFilterColor", Value = SelectedFlashingFilterColor };
+            p.DefaultFlashingCustomHeight = new Param { Name = "DefaultFlashingCustomHeight", Value = DefaultFlashingCustomHeight };
+            p.DefaultFlashingHorizontalOffset = new Param { Name = "DefaultFlashingHorizontalOffset", Value = DefaultFlashingHorizontalOffset };
+            p.DefaultFlashingVerticalOffset = new Param { Name = "DefaultFlashingVerticalOffset", Value = DefaultFlashingVerticalOffset };
+
+            p.DefaultDownpipeGooseneckLength = new Param { Name = "DefaultDownpipeGooseneckLength", Value = DefaultDownpipeGooseneckLength };
+            p.DefaultDownpipeHeight = new Param { Name = "DefaultDownpipeHeight", Value = DefaultDownpipeHeight };
+            p.DefaultDownpipeAngle = new Param { Name = "DefaultDownpipeAngle", Value = DefaultDownpipeAngle };
+            p.DefaultDownpipeElbowAngleSelector = new Param { Name = "DefaultDownpipeElbowAngleSelector", Value = SelectedDefaultDownpipeElbowAngleSelector };
+            p.DefaultDownpipeTopSegmentHeight = new Param { Name = "DefaultDownpipeTopSegmentHeight", Value = DefaultDownpipeTopSegmentHeight };
+            p.DefaultDownpipeGooseneckCustomHeight = new Param { Name = "DefaultDownpipeGooseneckCustomHeight", Value = DefaultDownpipeGooseneckCustomHeight };
+            p.DefaultDownpipeTopConnectorSelector = new Param { Name = "DefaultDownpipeTopConnectorSelector", Value = SelectedDefaultDownpipeTopConnector };
+            p.DefaultDownpipeConnector2Selector = new Param { Name = "DefaultDownpipeConnector2Selector", Value = SelectedDefaultDownpipeConnector2 };
+            p.DefaultDownpipeConnector2Height = new Param { Name = "DefaultDownpipeConnector2Height", Value = DefaultDownpipeConnector2Height };
+            p.DefaultDownpipeConnector2Angle = new Param { Name = "DefaultDownpipeConnector2Angle", Value = DefaultDownpipeConnector2Angle };
+            p.DefaultDownpipeConnector1Selector = new Param { Name = "DefaultDownpipeConnector1Selector", Value = SelectedDefaultDownpipeConnector1 };
+            p.DefaultDownpipeConnector1Height = new Param { Name = "DefaultDownpipeConnector1Height", Value = DefaultDownpipeConnector1Height };
+            p.DefaultDownpipeConnector1Angle = new Param { Name = "DefaultDownpipeConnector1Angle", Value = DefaultDownpipeConnector1Angle };
+            p.DefaultDownpipeBranch1AngleSelector = new Param { Name = "DefaultDownpipeBranch1AngleSelector", Value = SelectedDefaultDownpipeBranch1AngleSelector };
+            p.DefaultDownpipeBranch1CustomAngle = new Param { Name = "DefaultDownpipeBranch1CustomAngle", Value = DefaultDownpipeBranch1CustomAngle };
+            p.DefaultDownpipeBranch2AngleSelector = new Param { Name = "DefaultDownpipeBranch2AngleSelector", Value = SelectedDefaultDownpipeBranch2AngleSelector };
+            p.DefaultDownpipeBranch2CustomAngle = new Param { Name = "DefaultDownpipeBranch2CustomAngle", Value = DefaultDownpipeBranch2CustomAngle };
+            p.DefaultDownpipeBottomConnectorSelector = new Param { Name = "DefaultDownpipeBottomConnectorSelector", Value = SelectedDefaultDownpipeBottomConnector };
+            p.DefaultDownpipeAdapterProfileSelector = new Param { Name = "DefaultDownpipeAdapterProfileSelector", Value = SelectedDefaultDownpipeAdapterProfileSelector };
+            p.DefaultDownpipeBottomConnectorAngle = new Param { Name = "DefaultDownpipeBottomConnectorAngle", Value = DefaultDownpipeBottomConnectorAngle };
+
+            p.DrainPointEndpointClearance = new Param { Name = "DrainPointEndpointClearance", Value = DrainPointClearance };
+            p.HighPointAbsorption = new Param { Name = "HighPointAbsorption", Value = HighPointAbsorption };
+            p.ShowDebugOptions = new Param { Name = "ShowDebugOptions", Value = ShowDebugOptions ? "true" : "false" };
+            p.EnableEditModeDebugSnapshot = new Param { Name = "EnableEditModeDebugSnapshot", Value = EnableEditModeDebugSnapshot ? "true" : "false" };
+
+            p.WriteSchedulingData = new Param { Name = "WriteSchedulingData", Value = WriteSchedulingData ? "true" : "false" };
+            p.SchedulingRunIdParam = new Param { Name = "SchedulingRunIdParam", Value = SchedulingRunIdParam };
+            p.SchedulingGutterStockDemandParam = new Param { Name = "SchedulingGutterStockDemandParam", Value = SchedulingGutterStockDemandParam };
+            p.SchedulingDownpipeStockDemandParam = new Param { Name = "SchedulingDownpipeStockDemandParam", Value = SchedulingDownpipeStockDemandParam };
+            p.SchedulingFlashingStockDemandParam = new Param { Name = "SchedulingFlashingStockDemandParam", Value = SchedulingFlashingStockDemandParam };
+        }
+
+        private void BtnExtensibleStorageSchemas_Click(object sender, RoutedEventArgs e)
+        {
+            // The window lists the schemas of the session, as its own refresh after a delete does.
+            UI_ExtensibleStorageSchemas schemasWindow = new UI_ExtensibleStorageSchemas(Globals.Docu, null) { Owner = this };
+            schemasWindow.RefreshFromSession();
+            schemasWindow.ShowDialog();
+        }
+
+        private void BtnFamilyLibraryCheck_Click(object sender, RoutedEventArgs e)
+        {
+            new UI_FamilyLibraryCheck(Globals.Docu) { Owner = this }.ShowDialog();
         }
 
         public string SelectedDefaultDownpipeTopConnector

@@ -455,7 +455,7 @@ namespace CalleBex
             return uniqueCarrierIds.Count;
         }
 
-        private void RefreshFromSession()
+        internal void RefreshFromSession()
         {
             // Sorting by name, then by GUID, keeps the order stable when names repeat. A null name
             // sorts as empty.

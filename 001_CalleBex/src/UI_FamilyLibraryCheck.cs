@@ -101,7 +101,7 @@ namespace CalleBex
             var header = e.OriginalSource as GridViewColumnHeader;
             if (header == null) return;
             if (header.Column == null) return;
-            var binding = header.Column.DisplayMemberBinding as Binding;
+            var binding = header.Column.DisplayMemberBinding as System.Windows.Data.Binding;
             if (binding == null) return;
             var propName = binding.Path?.Path;
             if (string.IsNullOrEmpty(propName)) return;
