@@ -193,7 +193,7 @@ namespace CalleBex
                         GutterDataStore.SetRuns(newRuns);
                     }
                     // The new point's id is passed as the affected drain point.
-                    GutterRunMetrics.Recompute(newRuns, edges, existingDps, affectedDrainPointId: newDp.Id);
+                    GutterRunMetrics.Recompute(newRuns, edges, existingDps, movedDrainPointId: newDp.Id);
                     GutterComponentBuilder.Recompute(newRuns, edges, existingDps);
                     // Stored again after the recompute steps, which receive the same list.
                     GutterDataStore.SetDrainPoints(existingDps);
@@ -562,7 +562,7 @@ namespace CalleBex
                         GutterDataStore.SetEdges(edges);
                         GutterDataStore.SetRuns(newRuns);
                     }
-                    GutterRunMetrics.Recompute(newRuns, edges, drainPoints, affectedDrainPointId: dp.Id);
+                    GutterRunMetrics.Recompute(newRuns, edges, drainPoints, movedDrainPointId: dp.Id);
                     GutterComponentBuilder.Recompute(newRuns, edges, drainPoints);
                     GutterDataStore.SetDrainPoints(drainPoints);
 

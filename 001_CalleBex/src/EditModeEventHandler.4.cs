@@ -279,7 +279,7 @@ namespace CalleBex
                         // Per parent run: number of missing edges and number of edges whose geometry changed.
                         // A run with missing edges but no geometry change counts as externally drifted.
                         var driftCountByParentRun = changes
-                            .Where(c => c != null && c.Kind == GutterEdgeChangeTracker.EdgeChangeKind.MissingFromDocument &&
+                            .Where(c => c != null && (c.Kind == GutterEdgeChangeTracker.EdgeChangeKind.RoofMissing || c.Kind == GutterEdgeChangeTracker.EdgeChangeKind.EdgeMissing) &&
                                         c.StoredEdge != null && !string.IsNullOrEmpty(c.StoredEdge.ParentRunId))
                             .GroupBy(c => c.StoredEdge.ParentRunId, StringComparer.Ordinal)
                             .ToDictionary(g => g.Key, g => g.Count(), StringComparer.Ordinal);

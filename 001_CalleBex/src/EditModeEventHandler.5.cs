@@ -1,9 +1,11 @@
 using System.Diagnostics;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CalleBex.Localization;
+using DrateNex;
 
 namespace CalleBex;
 
@@ -72,7 +74,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                         TxTrace.CommitTraced(tx);
                     }
 
-                    progress?.BeginPhase("Generation_Phase_Regenerating");
+                    progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                     tg.Assimilate();
                 }
             }
@@ -147,10 +149,9 @@ public partial class EditModeEventHandler : IExternalEventHandler
         try { earlyChanges = GutterEdgeChangeTracker.DetectChanges(doc, all); } catch { earlyChanges = null; }
         if (earlyChanges != null)
         {
-            bool hadDeletedEdges = earlyChanges.Any(ch => ch.Kind == GutterEdgeChangeTracker.ChangeKind.DeletedEdge);
-            bool hasUsefulWork = earlyChanges.Any(ch =>
-                ch.Kind != GutterEdgeChangeTracker.ChangeKind.Unchanged
-                && ch.Kind != GutterEdgeChangeTracker.ChangeKind.Unknown);
+            bool hadDeletedEdges = earlyChanges.Any(ch => ch.Kind == GutterEdgeChangeTracker.EdgeChangeKind.RoofMissing
+                || ch.Kind == GutterEdgeChangeTracker.EdgeChangeKind.EdgeMissing);
+            bool hasUsefulWork = earlyChanges.Any(ch => ch.Kind == GutterEdgeChangeTracker.EdgeChangeKind.GeometryChanged);
             if (hadDeletedEdges && !hasUsefulWork)
             {
                 OnInfoMessage?.Invoke(Strings.Get("Info_SourceGeometryDeleted"));
@@ -239,7 +240,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                         // 5c. Repair drifted components
                         if (driftedIds.Count > 0 && progress?.IsCancellationRequested != true)
                         {
-                            driftResult = ComponentInstanceRepair.RepairByComponentIds(doc, run, driftedIds, progress, preserveSchedulingParameters: true);
+                            driftResult = ComponentInstanceRepair.RepairByComponentIds(doc, run, driftedIds, progress);
                             errors.AddRange(driftResult.Errors);
                             Phase($"RepairDrift[count={driftedIds.Count}]");
                         }
@@ -259,7 +260,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                         {
                             using (runLevelTx)
                             {
-                                progress?.BeginPhase("Generation_Phase_Regenerating");
+                                progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                                 TxTrace.CommitTraced(runLevelTx);
                             }
                             Phase("BatchRegenerate");
@@ -280,7 +281,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                             driftResult.Moved += crossResult.TypeChanged;
                         }
                         errors.AddRange(crossResult.Errors);
-                        progress?.BeginPhase("Generation_Phase_Regenerating");
+                        progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                         TxTrace.CommitTraced(txCs);
                         Phase("ApplyCrossSection");
                     }
@@ -469,7 +470,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                             {
                                 using (runLevelTx)
                                 {
-                                    progress?.BeginPhase("Generation_Phase_Regenerating");
+                                    progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                                     TxTrace.CommitTraced(runLevelTx);
                                 }
                             }
@@ -480,7 +481,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                             using Transaction txCs = new(doc, "Garvetia - Apply Cross-Section Types");
                             txCs.Start();
                             ComponentInstanceRepair.ApplyCrossSectionToAllComponents(doc, run);
-                            progress?.BeginPhase("Generation_Phase_Regenerating");
+                            progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                             TxTrace.CommitTraced(txCs);
                         }
 
@@ -505,7 +506,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
                     TxTrace.CommitTraced(txPersist);
                 }
 
-                progress?.BeginPhase("Generation_Phase_Regenerating");
+                progress?.BeginPhase("Generation_Phase_Regenerating", 0);
                 tg.Assimilate();
             }
         }

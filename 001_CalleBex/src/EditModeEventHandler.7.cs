@@ -6,6 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.Exceptions;
+using OperationCanceledException = Autodesk.Revit.Exceptions.OperationCanceledException;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using DrateNex;
@@ -413,7 +414,7 @@ namespace CalleBex
                     var hoverLine = Line.CreateBound(p1, p2);
                     byte r1, g1, b1;
 
-                    if (GutterEdgeValidator.ValidatePick(elem, p1, p2) != GutterEdgeValidator.PickRejectReason.None)
+                    if (GutterEdgeValidator.ValidatePick(elem, p1, p2) != GutterEdgeInvalidReason.None)
                     {
                         // A rejected pick is shown in grey instead of a run colour.
                         r1 = g1 = b1 = 128;

@@ -338,7 +338,7 @@ namespace CalleBex
         /// An entry is usable only if it is non-null, can snap to Revit, has a positive Revit
         /// element id, and is either a downpipe or holds a DrainConnector.
         /// </summary>
-        private static bool IsUsablePointerConnectorEntry(ComponentListItem i)
+        private static bool IsSnapEligibleComponentListItem(ComponentListItem i)
         {
             return i != null
                 && i.CanSnapToRevit

@@ -29,7 +29,7 @@ namespace CalleBex
             // component with no ComponentId is therefore always reported as OK.
             if (c.ComponentId != null && changesByCid.TryGetValue(c.ComponentId, out var chg))
             {
-                if (chg.Kind == ComponentInstanceTracker.ChangeKind.Missing)
+                if (chg.Kind == ComponentInstanceTracker.ChangeKind.InstanceMissing)
                 {
                     label = Localization.Strings.Get("Status_Missing");
                     brush = Brushes.Crimson;
@@ -69,7 +69,7 @@ namespace CalleBex
             // shown as drift.
             if (dp.ComponentId != null && changesByCid.TryGetValue(dp.ComponentId, out var chg))
             {
-                if (chg.Kind == ComponentInstanceTracker.ChangeKind.Missing)
+                if (chg.Kind == ComponentInstanceTracker.ChangeKind.InstanceMissing)
                 {
                     label = Localization.Strings.Get("Status_Missing");
                     brush = Brushes.Crimson;
@@ -159,7 +159,7 @@ namespace CalleBex
                     return Localization.Strings.GetFormat("CompProp_Angle_Format", na.AngleDegrees.ToString("F1", CultureInfo.InvariantCulture));
                 case GutterEndConnector e:
                     return Localization.Strings.GetFormat("CompProp_End_Format",
-                        e.EndKind == GutterEndKind.RunStart
+                        e.EndKind == GutterRunEndKind.RunStart
                             ? Localization.Strings.Get("CompProp_End_RunStart")
                             : Localization.Strings.Get("CompProp_End_RunEnd"));
                 case DrainConnector d:

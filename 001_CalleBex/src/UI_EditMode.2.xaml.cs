@@ -413,7 +413,7 @@ namespace CalleBex
                                                             ? (RunMaterialLibrary.ResolveMaterial(doc0, rowColorMark) ?? expectedMaterial)
                                                             : expectedMaterial;
                                                     RunMaterialLibrary.InstanceMaterialStatus ms =
-                                                        RunMaterialLibrary.GetInstanceMaterialStatus(fi, rowExpected.Id, rowMark, mirrorSelectorMismatch: true);
+                                                        RunMaterialLibrary.GetInstanceMaterialStatus(fi, rowExpected.Id, rowMark);
                                                     // An instance without a material parameter is shown
                                                     // grey but still counts as a material mismatch for
                                                     // rebuild and for the button colour.
@@ -734,7 +734,7 @@ namespace CalleBex
                                             {
                                                 RunMaterialLibrary.InstanceMaterialStatus ms =
                                                     RunMaterialLibrary.GetInstanceMaterialStatus(
-                                                        fi, ElementId.InvalidElementId, selectedRun.MaterialMark, mirrorSelectorMismatch: true);
+                                                        fi, ElementId.InvalidElementId, selectedRun.MaterialMark);
                                                 if (ms.HasSelectorParam)
                                                 {
                                                     dpMatSelLabel = ms.ActualSelectorIndex.ToString(CultureInfo.InvariantCulture);
@@ -761,7 +761,7 @@ namespace CalleBex
                                                 {
                                                     RunMaterialLibrary.InstanceMaterialStatus ms =
                                                         RunMaterialLibrary.GetInstanceMaterialStatus(
-                                                            fi, expectedMaterial.Id, selectedRun.MaterialMark, mirrorSelectorMismatch: true);
+                                                            fi, expectedMaterial.Id, selectedRun.MaterialMark);
                                                     if (!ms.HasMaterialParam)
                                                     {
                                                         dpMatLabel = Localization.Strings.Get("MatStatus_NotApplicable");

@@ -7,8 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using CalleBex.Debug;
-using GarvetiaConfig = DrateNex.Config;
 
 namespace CalleBex
 {
@@ -16,11 +14,6 @@ namespace CalleBex
         IFlashingPanelHost, IOptionsPanelHost, IPointsListPanelHost, IRunsListPanelHost,
         IDownpipePanelHost, IGutterRunPanelHost, IDebugPanelHost
     {
-        /// <summary>
-        /// Segments from the last badge signature, kept for DescribeBadgeSignatureDiff. Null until
-        /// the first signature is recorded.
-        /// </summary>
-        private string[] _lastBadgeSignatureSegments;
 
         private void LstDrainPoints_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {

@@ -13,7 +13,6 @@ using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using DrateNex;
 using Autodesk.Revit.DB.Plumbing;
-using Point = DrateNex.Point;
 
 namespace CalleBex
 {

@@ -174,7 +174,7 @@ namespace CalleBex
                             anyConnectorMissing = true;
 
                         if (c.ComponentId != null && revitChanges.TryGetValue(c.ComponentId, out var ic)
-                            && (ic.Kind == ComponentInstanceTracker.ChangeKind.Missing
+                            && (ic.Kind == ComponentInstanceTracker.ChangeKind.InstanceMissing
                                 || ic.Kind == ComponentInstanceTracker.ChangeKind.PositionDrift
                                 || ic.Kind == ComponentInstanceTracker.ChangeKind.TypeMismatch))
                         {
@@ -273,7 +273,7 @@ namespace CalleBex
                         // ignored here, unlike run components; cross-section is checked separately
                         // below.
                         if (dp.ComponentId != null && revitChanges.TryGetValue(dp.ComponentId, out var ic)
-                            && (ic.Kind == ComponentInstanceTracker.ChangeKind.Missing
+                            && (ic.Kind == ComponentInstanceTracker.ChangeKind.InstanceMissing
                                 || ic.Kind == ComponentInstanceTracker.ChangeKind.PositionDrift))
                         {
                             anyConnectorMissing = true;
@@ -808,7 +808,7 @@ namespace CalleBex
                 if (!(el is FamilyInstance fi))
                     return false;
 
-                return RunMaterialLibrary.IsInstanceMaterialMismatch(fi, expectedMaterialId, expectedMark, allowSelectorFallback: true);
+                return RunMaterialLibrary.IsInstanceMaterialMismatch(fi, expectedMaterialId, expectedMark);
             }
             catch
             {
@@ -857,7 +857,7 @@ namespace CalleBex
                 if (!(el is FamilyInstance fi))
                     return false;
 
-                return RunMaterialLibrary.IsInstanceMaterialMismatch(fi, expectedMaterialId, expectedMark, allowSelectorFallback: true);
+                return RunMaterialLibrary.IsInstanceMaterialMismatch(fi, expectedMaterialId, expectedMark);
             }
             catch
             {

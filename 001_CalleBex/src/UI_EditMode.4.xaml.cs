@@ -29,21 +29,6 @@ namespace CalleBex
         IGutterRunPanelHost,
         IDebugPanelHost
     {
-        private const double FlashingStockPieceLengthMeters = 2.5; // kusy oplechování mají skladovou délku 2,5 m
-        private const double DownpipePieceTol = 1e-6;
-
-        // ── Render ─────────────────────────────────────────────
-        private readonly ExternalEvent _externalEvent;
-        private readonly EditModeEventHandler _handler;
-        private readonly UIApplication _uiApp;
-        private bool _isRefreshing = false;
-
-        private ComponentListItem _activeDownpipeItem = null;
-        private string? _traceSelectionContext = "none";
-        private List<GutterRun> _currentRuns;
-        private List<GutterEdge> _currentEdges;
-        private Dictionary<string, GutterEdgeChangeTracker.EdgeChangeKind> _edgeGeometryDriftById = new();
-        private List<DrainPoint> _currentPoints;
 
         // ── Normalizace vstupů (délky / úhly) ────────
 
@@ -445,7 +430,7 @@ namespace CalleBex
                     EditModeManager.SelectedComponentId = null;
                     if (lstComponents.ItemsSource is List<ComponentListItem> items)
                     {
-                        var found = items.Find(ci => ci.ComponentId == restoreCid);
+                        var found = items.Find(ci => ci.RepairComponentId == restoreCid);
                         if (found != null)
                         {
                             // This marks the selection change as coming from the refresh rather
@@ -718,14 +703,14 @@ namespace CalleBex
                         driftByEdgeId.TryGetValue(edge.Id, out var changeKind))
                     {
                         if (changeKind == GutterEdgeChangeTracker.EdgeChangeKind.EdgeMissing ||
-                            changeKind == GutterEdgeChangeTracker.EdgeChangeKind.Unchanged)
+                            changeKind == GutterEdgeChangeTracker.EdgeChangeKind.RoofMissing)
                         {
                             // Obojí se počítá jako chybějící hrana; druhý druh navíc
                             // označí run jako run se smazanou zdrojovou geometrií.
                             geometryDriftCount++;
                             topologyGeometryIssueCount++;
                             missingCount++;
-                            if (changeKind == GutterEdgeChangeTracker.EdgeChangeKind.Unchanged)
+                            if (changeKind == GutterEdgeChangeTracker.EdgeChangeKind.RoofMissing)
                                 hasSourceMissing = true;
                             continue;
                         }
@@ -741,7 +726,7 @@ namespace CalleBex
                     // geometry-changed edge that is also not horizontal is therefore counted twice
                     // in GeometryDriftEdgeCount.
                     var topologyStatus = GutterEdgeValidator.CheckHorizontal(edge);
-                    if (topologyStatus != GutterEdgeValidationStatus.Valid)
+                    if (topologyStatus != GutterEdgeInvalidReason.None)
                         topologyIssueCount++;
                 }
 

@@ -420,7 +420,7 @@ public partial class UI_EditMode : Window, IActionButtonsPanelHost, IComponentsL
             // pieces be measured.
             if (!string.IsNullOrEmpty(downpipe.ComponentId)
                 && changeByComponentId.TryGetValue(downpipe.ComponentId, out var changeKind)
-                && (changeKind == ComponentInstanceTracker.ChangeKind.Missing
+                && (changeKind == ComponentInstanceTracker.ChangeKind.InstanceMissing
                     || changeKind == ComponentInstanceTracker.ChangeKind.PositionDrift))
                 return false;
 

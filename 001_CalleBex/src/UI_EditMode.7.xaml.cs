@@ -16,7 +16,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using DrateNex;
 using CalleBex.Telemetry;
-using CalleBex.Themes;
 
 namespace CalleBex
 {

@@ -350,6 +350,20 @@ namespace CalleBex
             EditModeManager.RefreshViewGraphicStyleViewWarnings();
         }
 
+        /// <summary>
+        /// Runs the on-load layout work, then rebuilds the overlay and redraws the view once the
+        /// window is up, so the drawing matches the restored settings.
+        /// </summary>
+        private void ScheduleEditModeRenderSync(object sender, RoutedEventArgs e)
+        {
+            WindowBase_Loaded(sender, e);
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                EditModeManager.RefreshRendererData(force: true);
+                EditModeManager.RequestActiveViewRefresh();
+            }), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
         private void PointsListPanel_GotFocus()
         {
             // The Revit selection may change while focus is elsewhere, so it is re-read each time

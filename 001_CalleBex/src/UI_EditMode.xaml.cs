@@ -68,7 +68,7 @@ namespace CalleBex
         /// Badge text, colour and tooltip cached per string key, reused while
         /// _runBadgeCacheSignature stays the same.
         /// </summary>
-        private Dictionary<string, (string statusText, Brush fg, string tooltip)> _runBadgeCache;
+        private Dictionary<string, (string Glyph, Brush Brush, string Tooltip)> _runBadgeCache;
         private string[] _lastBadgeSignatureSegments;
         private string _runInfoNeedSummaryDetailsText = "";
 

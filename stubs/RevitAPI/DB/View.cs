@@ -108,8 +108,19 @@ namespace Autodesk.Revit.DB
         public abstract bool Move(XYZ translation);
         public abstract bool Rotate(Line axis, double angle);
 
-        internal static Transform RotationAbout(Line axis, double angle) =>
-            Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
+        /// <summary>Turns the owner's orientation about the axis and returns the rotation for the location itself.</summary>
+        internal Transform RotateOrientation(Line axis, double angle)
+        {
+            var rotation = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.Origin);
+            var oldOrientation = Owner.Orientation;
+            var o = Transform.Identity;
+            o.BasisX = rotation.OfVector(oldOrientation.BasisX);
+            o.BasisY = rotation.OfVector(oldOrientation.BasisY);
+            o.BasisZ = rotation.OfVector(oldOrientation.BasisZ);
+            Owner.Orientation = o;
+            Owner.Document?.Record(Owner, () => Owner.Orientation = oldOrientation);
+            return rotation;
+        }
     }
 
     public class LocationPoint : Location
@@ -148,14 +159,7 @@ namespace Autodesk.Revit.DB
 
         public override bool Rotate(Line axis, double angle)
         {
-            var rotation = RotationAbout(axis, angle);
-            var oldOrientation = Owner.Orientation;
-            var o = Transform.Identity;
-            o.BasisX = rotation.OfVector(oldOrientation.BasisX);
-            o.BasisY = rotation.OfVector(oldOrientation.BasisY);
-            o.BasisZ = rotation.OfVector(oldOrientation.BasisZ);
-            Owner.Orientation = o;
-            Owner.Document?.Record(Owner, () => Owner.Orientation = oldOrientation);
+            var rotation = RotateOrientation(axis, angle);
             Point = rotation.OfPoint(_point);
             return true;
         }
@@ -186,14 +190,7 @@ namespace Autodesk.Revit.DB
 
         public override bool Rotate(Line axis, double angle)
         {
-            var rotation = RotationAbout(axis, angle);
-            var oldOrientation = Owner.Orientation;
-            var o = Transform.Identity;
-            o.BasisX = rotation.OfVector(oldOrientation.BasisX);
-            o.BasisY = rotation.OfVector(oldOrientation.BasisY);
-            o.BasisZ = rotation.OfVector(oldOrientation.BasisZ);
-            Owner.Orientation = o;
-            Owner.Document?.Record(Owner, () => Owner.Orientation = oldOrientation);
+            var rotation = RotateOrientation(axis, angle);
             Curve = Line.CreateBound(rotation.OfPoint(_curve.GetEndPoint(0)), rotation.OfPoint(_curve.GetEndPoint(1)));
             return true;
         }
