@@ -10,8 +10,6 @@ namespace Autodesk.Revit.DB
 {
     public class Document
     {
-        internal static readonly List<WeakReference<Document>> Open = new List<WeakReference<Document>>();
-
         private readonly SortedDictionary<long, Element> _elements = new SortedDictionary<long, Element>();
         private readonly List<Action> _undo = new List<Action>();
         private readonly Units _units = new Units();
@@ -33,7 +31,6 @@ namespace Autodesk.Revit.DB
             Application = application ?? new Application();
             Create = new Creation.Document(this);
             ParameterBindings = new BindingMap(this);
-            lock (Open) Open.Add(new WeakReference<Document>(this));
         }
 
         public Application Application { get; }
@@ -116,7 +113,6 @@ namespace Autodesk.Revit.DB
         {
             if (ActiveTransaction != null) throw new InvalidOperationException("The document has an open transaction.");
             IsValidObject = false;
-            lock (Open) Open.RemoveAll(w => !w.TryGetTarget(out var d) || d == this);
             return true;
         }
 

@@ -45,19 +45,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             lock (Registry) return Registry.Values.ToList();
         }
 
-        /// <summary>Removes the schema from the session and its entities from every open document.</summary>
-        public static void EraseSchemaAndAllEntities(Schema schema, bool overrideWriteAccessWithUserPermission)
-        {
-            if (schema == null) throw new ArgumentNullException(nameof(schema));
-            List<Document> documents;
-            lock (Document.Open)
-                documents = Document.Open.Select(w => w.TryGetTarget(out var d) ? d : null).Where(d => d != null).ToList();
-            foreach (var document in documents)
-                document.EraseSchemaAndAllEntities(schema);
-            lock (Registry) Registry.Remove(schema.GUID);
-            schema.IsValidObject = false;
-        }
-
         internal static void Register(Schema schema)
         {
             lock (Registry)
