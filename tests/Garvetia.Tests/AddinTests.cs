@@ -39,7 +39,6 @@ namespace Garvetia.Tests
         [Fact]
         public void ErrorLog_WritesTheUnwrappedErrorWithItsContext_AndHandsItToTheReporter()
         {
-            ErrorLog.FilePath = TempFile("ErrorLog.txt");
             Exception reported = null;
             ErrorLog.ErrorReporter = (code, context, ex) => reported = ex;
             var cause = new InvalidOperationException("boom");

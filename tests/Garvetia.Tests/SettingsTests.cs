@@ -20,6 +20,7 @@ namespace Garvetia.Tests
         {
             DrateNex.GarvetiaUserConfigStore.FilePath = Path.Combine(Folder, "UserConfig.json");
             DrateNex.TraceLog.FilePath = Path.Combine(Folder, "TraceLog.txt");
+            DrateNex.ErrorLog.FilePath = Path.Combine(Folder, "ErrorLog.txt");
         }
     }
 
