@@ -146,7 +146,7 @@ public partial class EditModeEventHandler : IExternalEventHandler
         List<GutterEdgeChangeTracker.EdgeChange>? earlyChanges = null;
         // A failure in change detection is swallowed. The null result skips the deleted-source
         // check and the build continues.
-        try { earlyChanges = GutterEdgeChangeTracker.DetectChanges(doc, all); } catch { earlyChanges = null; }
+        try { earlyChanges = GutterEdgeChangeTracker.DetectChanges(doc, all.Where(e => e.ParentRunId == run.Id)); } catch { earlyChanges = null; }
         if (earlyChanges != null)
         {
             bool hadDeletedEdges = earlyChanges.Any(ch => ch.Kind == GutterEdgeChangeTracker.EdgeChangeKind.RoofMissing

@@ -289,13 +289,11 @@ namespace CalleBex
             if (key == previousKey) return;
             _lastRevitSelectionKey = key;
 
-            // The Escape posted to cancel a pick is not a deselect; the first change after it is
-            // swallowed.
-            if (_suppressNextEscapeDeselect)
-            {
-                _suppressNextEscapeDeselect = false;
-                return;
-            }
+            // The Escape posted to cancel a pick is not a deselect: the empty selection it makes is
+            // swallowed. The flag is cleared at the first change either way.
+            bool escapeDeselect = _suppressNextEscapeDeselect && ids.Count == 0;
+            _suppressNextEscapeDeselect = false;
+            if (escapeDeselect) return;
 
             if (ids.Count == 0)
             {
@@ -537,7 +535,8 @@ namespace CalleBex
             {
                 View view = app.ActiveUIDocument?.ActiveView;
                 if (view == null || !HasWindow) return;
-                ShowRealisticWarningInWindow(view.DisplayStyle != DisplayStyle.Realistic);
+                ShowRealisticWarningInWindow(view.DisplayStyle != DisplayStyle.Realistic
+                    && view.DisplayStyle != DisplayStyle.RealisticWithEdges);
             });
         }
 
@@ -691,6 +690,8 @@ namespace CalleBex
 
         private static void ReportAutoRepairToWindow(List<string> createdIds, List<string> errors, ComponentInstanceRepair.RepairResult repair)
         {
+            // The window reloads the repaired runs first; the component list is rebuilt from them.
+            EditWindow.Refresh();
             EditWindow.NotifyAutoRepairCompleted(createdIds, errors, repair);
         }
 

@@ -25,13 +25,18 @@ namespace CalleBex
         /// runs with new Ids and the settings of the run they came from; runs from edges no stored
         /// run owned get the configured defaults. Stored runs left without edges are dropped.
         /// preferredEdges, when given, supplies the previous ParentRunId and OrderInRun by edge Id
-        /// instead of the edges themselves.
+        /// instead of the edges themselves. preferredStoredRuns, when given, is refreshed in place to
+        /// the returned runs, since callers read the runs from the list they handed in.
         /// </summary>
         public static List<GutterRun> RebuildRuns(List<GutterEdge> edges, List<GutterRun> preferredStoredRuns = null,
             string preferredRunId = null, List<GutterEdge> preferredEdges = null)
         {
             var result = new List<GutterRun>();
-            if (edges == null || edges.Count == 0) return result;
+            if (edges == null || edges.Count == 0)
+            {
+                preferredStoredRuns?.Clear();
+                return result;
+            }
             int n = edges.Count;
 
             var storedRuns = new List<GutterRun>();
@@ -173,6 +178,11 @@ namespace CalleBex
             // Kept runs stay in their stored order; new runs follow.
             result.AddRange(storedRuns.Where(usedRuns.Contains));
             result.AddRange(newRuns);
+            if (preferredStoredRuns != null)
+            {
+                preferredStoredRuns.Clear();
+                preferredStoredRuns.AddRange(result);
+            }
             return result;
         }
 

@@ -453,6 +453,8 @@ namespace CalleBex
             {
                 parsed = Math.Max(range.Value.Min, Math.Min(range.Value.Max, parsed));
             }
+            // The angle is stored in the filter before committing, which copies it to the run.
+            _flashingFilter.TopAngleDeg = parsed;
             CommitFlashingSelection(run);
             RebuildFlashingUi(run);
         }

@@ -503,6 +503,11 @@ namespace CalleBex
             DcRenderCoreServices.ShowDownpipeProjectionDebug = _showDownpipeProjectionDebug;
             _showDownpipeAutoWallProjectionDebug = GarvetiaConfig.ShowDownpipeAutoWallProjectionDebug;
             DcRenderCoreServices.ShowDownpipeAutoWallProjectionDebug = _showDownpipeAutoWallProjectionDebug;
+            // The boxes show the restored values. Their handlers ignore these changes, since the
+            // layout is not loaded yet.
+            chkUseAlternativeSlopeProfile.IsChecked = _useAlternativeSlopeProfile;
+            chkShowDownpipeProjectionDebug.IsChecked = _showDownpipeProjectionDebug;
+            chkShowDownpipeAutoWallProjectionDebug.IsChecked = _showDownpipeAutoWallProjectionDebug;
 
             // Without debug options, the toggle itself is hidden, not only collapsed.
             tglDebugPanel.Visibility = GarvetiaConfig.ShowDebugOptions ? Visibility.Visible : Visibility.Collapsed;
