@@ -799,15 +799,16 @@ namespace CalleBex
 
         private static void RepairOneDownpipe(Document doc, GutterRun run, Downpipe dp, RepairResult res)
         {
-            // When the element is missing, only this one downpipe is generated, with the default
-            // cross section.
+            // When the element is missing, only this one downpipe is generated, with the run's
+            // downpipe cross section.
             var el = dp.RevitFamilyInstanceId > 0 ? doc.GetElement(new ElementId(dp.RevitFamilyInstanceId)) : null;
             if (el == null || !el.IsValidObject)
             {
                 dp.RevitFamilyInstanceId = -1;
                 var regenResult = DownpipeGenerator.GenerateForDownpipes(
                     doc, new List<Downpipe> { dp },
-                    null, "N70", null);
+                    null, string.IsNullOrWhiteSpace(run?.DownpipeCrossSection) ? "N70" : run.DownpipeCrossSection,
+                    null);
                 if (regenResult.Created > 0) res.Regenerated += regenResult.Created;
                 if (regenResult.Failed > 0)
                 {
