@@ -321,9 +321,9 @@ namespace CalleBex
                     }
                     else
                     {
-                        // Undimmed drains use the default unselected colour.
+                        // Undimmed drains use their own colour.
                         DrawDownwardPyramid(cp.Position, ptHalfBase, ptHeight,
-                            cpR, cpG, cpB, eyeDir, PointDepthBias);
+                            cp.R, cp.G, cp.B, eyeDir, PointDepthBias);
                     }
                 }
             }
@@ -688,6 +688,7 @@ namespace CalleBex
             // each shape is one draw call.
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
 
         private void DrawOctahedron(XYZ center, double equatorRadius, double halfHeight,
@@ -746,6 +747,7 @@ namespace CalleBex
 
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
 
         // Draws a cone pointing downward: tip at apex, base at apex.Z + height.
@@ -888,6 +890,7 @@ namespace CalleBex
 
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
 
         private void DrawComponentPointer(XYZ apex,
@@ -999,6 +1002,7 @@ namespace CalleBex
 
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
 
         // ─────────────────────────────────────────────────────────────────────
@@ -1201,6 +1205,7 @@ namespace CalleBex
 
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
 
         private void DrawBillboardDisc(XYZ center, XYZ right, XYZ up,
@@ -1253,6 +1258,7 @@ namespace CalleBex
 
             DrawContext.FlushBuffer(vb, totalVerts, ib, totalIndices,
                 vf, ei, PrimitiveType.TriangleList, 0, totalTris);
+            vb.Dispose(); ib.Dispose(); vf.Dispose(); ei.Dispose();
         }
     }
 }

@@ -15,16 +15,18 @@ namespace Autodesk.Revit.DB.DirectContext3D
         TriangleList
     }
 
-    public class VertexFormat
+    public class VertexFormat : IDisposable
     {
         public VertexFormat(VertexFormatBits bits) { Bits = bits; }
         internal VertexFormatBits Bits { get; }
+        public void Dispose() { }
     }
 
-    public class EffectInstance
+    public class EffectInstance : IDisposable
     {
         public EffectInstance(VertexFormatBits bits) { Bits = bits; }
         internal VertexFormatBits Bits { get; }
+        public void Dispose() { }
     }
 
     public class VertexPositionColored
@@ -86,7 +88,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class VertexBuffer
+    public class VertexBuffer : IDisposable
     {
         private readonly int _sizeInFloats;
 
@@ -107,6 +109,8 @@ namespace Autodesk.Revit.DB.DirectContext3D
 
         public void Unmap() { IsMapped = false; }
 
+        public void Dispose() { Vertices.Clear(); IsMapped = false; }
+
         public VertexStreamPositionColored GetVertexStreamPositionColored()
         {
             if (!IsMapped)
@@ -115,7 +119,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
     }
 
-    public class IndexBuffer
+    public class IndexBuffer : IDisposable
     {
         private readonly int _sizeInIndices;
 
@@ -135,6 +139,8 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
 
         public void Unmap() { IsMapped = false; }
+
+        public void Dispose() { Indices.Clear(); IsMapped = false; }
 
         public IndexStreamTriangle GetIndexStreamTriangle()
         {
