@@ -677,7 +677,7 @@ namespace CalleBex
                 }
                 // Also grab the implicit built-in Offset From Host so we have
                 // it even when the family label differs ("Offset", "Add Height"...).
-                Parameter offHost = fi.get_Parameter(BuiltInParameter.INSTANCE_SCHEDULE_ONLY_LEVEL_PARAM);
+                Parameter offHost = fi.get_Parameter(BuiltInParameter.INSTANCE_FREE_HOST_OFFSET_PARAM);
                 // The built-in parameter is stored under "Offset From Host" only when the
                 // whitelist loop did not already record a parameter with that name.
                 if (offHost != null && !paramsObj.ContainsKey("Offset From Host"))
