@@ -273,6 +273,7 @@ namespace CalleBex
             {
                 TaskDialog.Show(Localization.Strings.Get("Common_DialogTitle"),
                     Localization.Strings.Get("Dialog_NoSelectableDrainPoints"));
+                EditModeManager.EditWindow?.HidePickingBanner();
                 return;
             }
 
@@ -456,7 +457,7 @@ namespace CalleBex
                             {
                                 if (oe.Edge.Id == newParentEdge.Id)
                                 {
-                                    toT01 = (oe.CumStartFeet + t * oe.Length) / totalLen;
+                                    toT01 = (oe.CumStartFeet + projDist * oe.Length) / totalLen;
                                     break;
                                 }
                             }
@@ -466,7 +467,7 @@ namespace CalleBex
                             foreach (var oe in chain)
                             {
                                 if (oe.Edge.Id != newParentEdge.Id) continue;
-                                toT01 = (oe.CumStartFeet + t * oe.Length) / totalLen;
+                                toT01 = (oe.CumStartFeet + (oe.Reversed ? 1.0 - t : t) * oe.Length) / totalLen;
                                 break;
                             }
                         }
