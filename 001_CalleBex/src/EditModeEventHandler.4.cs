@@ -493,7 +493,6 @@ namespace CalleBex
 
             // Recorded before the selection change is made.
             EditModeManager.SelfInitiatedSelectionRevitId = intId;
-            uidoc.Selection.SetElementIds(new List<ElementId> { eid });
             try { uidoc.Selection.SetElementIds(new List<ElementId> { eid }); } catch { }
         }
 
