@@ -330,7 +330,7 @@ namespace CalleBex
         {
             // Every change made inside this group is rolled back at the end, so the temporary
             // plane leaves no element and no undo entry behind.
-            var group = new TransactionGroup(doc, "Garvetia - Temp WorkPlane Session");
+            using var group = new TransactionGroup(doc, "Garvetia - Temp WorkPlane Session");
             group.Start();
             ElementId spId = ElementId.InvalidElementId;
             try
@@ -351,6 +351,12 @@ namespace CalleBex
                 RemoveEdgeWorkPlane(doc, uidoc, spId);
                 group.RollBack();
                 return null;
+            }
+            catch
+            {
+                RemoveEdgeWorkPlane(doc, uidoc, spId);
+                if (group.GetStatus() == TransactionStatus.Started) group.RollBack();
+                throw;
             }
         }
 
