@@ -624,12 +624,12 @@ namespace CalleBex
 
         public static double DefaultDownpipeReachFeet
         {
-            get { return GetParamDouble(p => p.DefaultDownpipeGooseneckLength, 1000.0) * FeetPerMillimeter; }
+            get { return GetParamDouble(p => p.DefaultDownpipeReach, 1000.0) * FeetPerMillimeter; }
         }
 
         public static double DefaultDownpipeLengthFeet
         {
-            get { return GetParamDouble(p => p.DefaultDownpipeHeight, 3000.0) * FeetPerMillimeter; }
+            get { return GetParamDouble(p => p.DefaultDownpipeLength, 3000.0) * FeetPerMillimeter; }
         }
 
         public static string DefaultDownpipeGooseneckLengthValue
@@ -963,13 +963,18 @@ namespace CalleBex
                 // exception in this block is swallowed; the caller still receives readP, and the
                 // document keeps its previous field content.
                 string json = JsonConvert.SerializeObject(readP, Formatting.Indented);
-                Entity entity = ds.GetEntity(schema);
-                // GetEntity returns an entity whose Schema is null when the element holds nothing
-                // for this schema, so a fresh Entity is built.
-                if (entity == null || entity.Schema == null)
-                    entity = new Entity(schema);
-                entity.Set(DataStorageFieldName, json);
-                ds.SetEntity(entity);
+                using (Transaction writeBack = doc.IsModifiable ? null : new Transaction(doc, "Writing DataStorage"))
+                {
+                    writeBack?.Start();
+                    Entity entity = ds.GetEntity(schema);
+                    // GetEntity returns an entity whose Schema is null when the element holds nothing
+                    // for this schema, so a fresh Entity is built.
+                    if (entity == null || entity.Schema == null)
+                        entity = new Entity(schema);
+                    entity.Set(DataStorageFieldName, json);
+                    ds.SetEntity(entity);
+                    writeBack?.Commit();
+                }
             }
             catch { }
             // Params itself is not assigned here, only the schema and the owner. The caller must
