@@ -284,7 +284,7 @@ namespace CalleBex
                     if (Priority(c.ComponentType) > Priority(prev.ComponentType))
                     {
                         // The high-point role survives the merge as a flag on the winner.
-                        if (prev is HighPointConnector) c.IsHighPoint = true;
+                        if (prev is HighPointConnector || prev.IsHighPoint) c.IsHighPoint = true;
                         normalized[normalized.Count - 1] = c;
                     }
                     else if (c is HighPointConnector)
