@@ -16,6 +16,8 @@ namespace CalleBex.Localization
 
         private CultureInfo? _currentCulture;
 
+        private static bool _settingLoadFailed;
+
         public static LocalizationManager Instance => _instance.Value;
 
         private LocalizationManager()
@@ -105,10 +107,13 @@ namespace CalleBex.Localization
             }
 
             // With no saved value, or an unknown one, the default is Norwegian, and it is
-            // persisted so the next start reads it back.
+            // persisted, unless reading the setting failed, so the next start reads it back.
             CultureInfo defaultCulture = CreateCulture("nb-NO");
             ApplyThreadCulture(defaultCulture);
-            SaveSetting("nb-NO");
+            if (!_settingLoadFailed)
+            {
+                SaveSetting("nb-NO");
+            }
             return defaultCulture;
         }
 
@@ -120,6 +125,7 @@ namespace CalleBex.Localization
             }
             catch
             {
+                _settingLoadFailed = true;
                 return null;
             }
         }
