@@ -56,9 +56,9 @@ namespace CalleBex
             }
             else
             {
-                // double.Parse reads the remaining comma according to the current culture's number
-                // format.
-                myDouble = double.Parse(tempString2);
+                // The remaining comma is read as the decimal separator, independent of the current
+                // culture.
+                myDouble = double.Parse(tempString2.Replace(',', '.'), System.Globalization.CultureInfo.InvariantCulture);
             }
 
             return myDouble;
