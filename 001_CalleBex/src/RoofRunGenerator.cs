@@ -434,9 +434,10 @@ namespace CalleBex
 
             foreach (var targetArc in arcTargets)
             {
-                // Endpoint clearance applies to open runs only; a closed loop has no ends.
-                if (!closed && targetArc < clearanceFeet) continue;
-                if (!closed && targetArc > totalLength - clearanceFeet) continue;
+                // Endpoint clearance applies to open runs only; a closed loop has no ends, and an
+                // open run too short for both clearances keeps its single midpoint drain.
+                if (!closed && totalLength > 2 * clearanceFeet && targetArc < clearanceFeet) continue;
+                if (!closed && totalLength > 2 * clearanceFeet && targetArc > totalLength - clearanceFeet) continue;
                 double param = targetArc / totalLength;
                 if (param < 0.0) param = 0.0;
                 if (param > 1.0) param = 1.0;
