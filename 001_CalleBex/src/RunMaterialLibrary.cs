@@ -131,9 +131,9 @@ namespace CalleBex
             int count = new FilteredElementCollector(doc).OfClass(typeof(Material)).GetElementCount();
             if (_lastMaterialDocKey.HasValue)
             {
-                // Only a change of document or of material count clears the whole cache here. An
-                // unchanged count keeps earlier entries, including stored nulls.
-                if (_lastMaterialDocKey.Value != docKey || _lastMaterialCount != count)
+                // A change of document, material count or revision clears the whole cache here.
+                // Otherwise earlier entries are kept, including stored nulls.
+                if (_lastMaterialDocKey.Value != docKey || _lastMaterialCount != count || _lastMaterialRevision != revision)
                     _materialCache.Clear();
             }
             // This records the current state so the next call can take the fast path.
@@ -163,7 +163,7 @@ namespace CalleBex
             }
 
             // A null result is stored as well, so a missing mark is not rescanned until the cache
-            // is cleared or the material count changes.
+            // is cleared or the material count or revision changes.
             _materialCache[m] = found;
             return found;
         }
@@ -350,7 +350,8 @@ namespace CalleBex
 
         public static bool IsInstanceMaterialMismatch(FamilyInstance inst, ElementId expectedMaterialId, bool requireCoarse = true)
         {
-            return GetInstanceMaterialStatus(inst, expectedMaterialId, requireCoarse).AnyMismatch;
+            var status = GetInstanceMaterialStatus(inst, expectedMaterialId, requireCoarse);
+            return status.HasMaterialParam && !status.MaterialMatches;
         }
 
         public static bool IsInstanceMaterialMismatch(FamilyInstance inst, ElementId expectedMaterialId, string expectedMark, bool requireCoarse = true)

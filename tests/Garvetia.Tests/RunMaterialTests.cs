@@ -57,6 +57,11 @@ namespace Garvetia.Tests
             // A blank mark means the default material.
             Assert.Same(aluminium, RunMaterialLibrary.ResolveMaterial(doc, "  "));
             Assert.Null(RunMaterialLibrary.ResolveMaterial(doc, "GMA.07"));
+
+            // A mark given to an existing material is found once the document has moved on.
+            white.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).Set("GMA.07");
+            EditModeManager.HandleDocumentSwitch(doc);
+            Assert.Same(white, RunMaterialLibrary.ResolveMaterial(doc, "GMA.07"));
         }
 
         [Fact]
