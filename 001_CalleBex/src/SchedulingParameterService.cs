@@ -443,9 +443,13 @@ namespace CalleBex
 
                 // The group is created on first use and reused afterwards.
                 DefinitionGroup? group = file.Groups[SharedParameterGroupName] ?? file.Groups.Create(SharedParameterGroupName);
-                // A definition found by name is returned whatever its data type. Only the final
-                // Validate in CreateAndBind checks that type.
+                // A definition found by name is returned only when its data type matches;
+                // otherwise no definition is returned.
                 Definition? definition = group.Definitions[paramName];
+                if (definition != null && definition.GetDataType() != dataType)
+                {
+                    return null;
+                }
                 if (definition == null)
                 {
                     var options = new ExternalDefinitionCreationOptions(paramName, dataType);

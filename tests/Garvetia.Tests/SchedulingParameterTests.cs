@@ -87,6 +87,7 @@ namespace Garvetia.Tests
             var otherProject = new Document();
 
             Assert.False(CreateAndBind(otherProject, name, Kind.Number));
+            Assert.False(SchedulingParameterService.ParameterExists(otherProject, name));
             Assert.True(CreateAndBind(otherProject, name, Kind.Text));
         }
 
