@@ -1109,12 +1109,19 @@ namespace CalleBex
                     : new List<string>();
 
                 // The Run ID takes text parameters; the three stock demands take number
-                // parameters. Each stored name is replaced by what the fill returns, so a name
-                // that is no longer a candidate is cleared.
-                SchedulingRunIdParam = FillSchedulingCombo(cmbRunIdParam, text, SchedulingRunIdParam);
-                SchedulingGutterStockDemandParam = FillSchedulingCombo(cmbGutterStockDemandParam, num, SchedulingGutterStockDemandParam);
-                SchedulingDownpipeStockDemandParam = FillSchedulingCombo(cmbDownpipeStockDemandParam, num, SchedulingDownpipeStockDemandParam);
-                SchedulingFlashingStockDemandParam = FillSchedulingCombo(cmbFlashingStockDemandParam, num, SchedulingFlashingStockDemandParam);
+                // parameters. With a document, each stored name is replaced by what the fill
+                // returns, so a name that is no longer a candidate is cleared.
+                string runId = FillSchedulingCombo(cmbRunIdParam, text, SchedulingRunIdParam);
+                string gutterDemand = FillSchedulingCombo(cmbGutterStockDemandParam, num, SchedulingGutterStockDemandParam);
+                string downpipeDemand = FillSchedulingCombo(cmbDownpipeStockDemandParam, num, SchedulingDownpipeStockDemandParam);
+                string flashingDemand = FillSchedulingCombo(cmbFlashingStockDemandParam, num, SchedulingFlashingStockDemandParam);
+                if (doc != null)
+                {
+                    SchedulingRunIdParam = runId;
+                    SchedulingGutterStockDemandParam = gutterDemand;
+                    SchedulingDownpipeStockDemandParam = downpipeDemand;
+                    SchedulingFlashingStockDemandParam = flashingDemand;
+                }
             }
             finally { _suppressSchedulingSelection = false; }
             // The warnings are updated once for all four combos, after the flag is cleared.
