@@ -479,8 +479,13 @@ namespace CalleBex
             foreach (var r in runs)
             {
                 if (r == null) continue;
-                // Zero or negative spacing on a run falls back to the config default.
-                double runSpacingFeet = r.DrainSpacingFeet > 1e-9 ? r.DrainSpacingFeet : GarvetiaConfig.DefaultDrainSpacingFeet;
+                // Zero or negative spacing on a run falls back to the handler's generate spacing,
+                // then to the config default, as in the drain point list.
+                double runSpacingFeet = r.DrainSpacingFeet > 1e-9
+                    ? r.DrainSpacingFeet
+                    : (_handler != null && _handler.GenerateRunDrainSpacingFeet > 1e-9
+                        ? _handler.GenerateRunDrainSpacingFeet
+                        : GarvetiaConfig.DefaultDrainSpacingFeet);
                 var runEdgeIds = new HashSet<string>(edges.Where(e => e.ParentRunId == r.Id).Select(e => e.Id));
                 r.HasCatchmentOverflow = points.Any(p =>
                     !string.IsNullOrEmpty(p.ParentEdgeId)
