@@ -221,6 +221,7 @@ namespace CalleBex
                 txtEdgeDrainCount.Text = "—";
                 txtEdgeStart.Text = "—";
                 txtEdgeEnd.Text = "—";
+                txtStableRep.Text = "—";
                 return;
             }
 
@@ -234,6 +235,7 @@ namespace CalleBex
                 txtEdgeDrainCount.Text = "—";
                 txtEdgeStart.Text = "—";
                 txtEdgeEnd.Text = "—";
+                txtStableRep.Text = "—";
                 return;
             }
 
