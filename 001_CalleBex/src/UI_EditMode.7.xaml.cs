@@ -892,11 +892,12 @@ namespace CalleBex
             _generateFlashTimer?.Stop();
             // The ids stay in _recentlyGeneratedCids for 1.2 s. Then they are removed and the list
             // is redrawn without the highlight.
+            var flashIds = _recentlyGeneratedCids.ToList();
             _generateFlashTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.2) };
             _generateFlashTimer.Tick += (s, ev) =>
             {
-                _generateFlashTimer.Stop();
-                foreach (var cid in createdIds)
+                ((DispatcherTimer)s).Stop();
+                foreach (var cid in flashIds)
                     _recentlyGeneratedCids.Remove(cid);
                 _isRefreshing = true;
                 RefreshComponentList();
