@@ -212,9 +212,7 @@ namespace CalleBex
 
                 if (!hasChanges) return;
 
-                // Any pending flash timer is stopped so an earlier tick cannot fire after this one
-                // is replaced.
-                _repairFlashTimer?.Stop();
+                // Each flash timer runs on its own, so every batch is cleared by its own tick.
                 _repairFlashTimer = new System.Windows.Threading.DispatcherTimer
                 {
                     Interval = TimeSpan.FromSeconds(1.2)
@@ -223,7 +221,7 @@ namespace CalleBex
                 {
                     // A DispatcherTimer repeats, so it is stopped on the first tick to make it
                     // one-shot. It clears the highlight about 1.2 s after the repair.
-                    _repairFlashTimer.Stop();
+                    ((System.Windows.Threading.DispatcherTimer)s).Stop();
                     foreach (var cid in ids ?? new System.Collections.Generic.List<string>())
                         _recentlyRepairedCids.Remove(cid);
                     _isRefreshing = true;
@@ -265,14 +263,13 @@ namespace CalleBex
 
                 if (createdIds == null || createdIds.Count == 0) return;
 
-                _generateFlashTimer?.Stop();
                 _generateFlashTimer = new System.Windows.Threading.DispatcherTimer
                 {
                     Interval = TimeSpan.FromSeconds(1.2)
                 };
                 _generateFlashTimer.Tick += (s, ev) =>
                 {
-                    _generateFlashTimer.Stop();
+                    ((System.Windows.Threading.DispatcherTimer)s).Stop();
                     foreach (var cid in createdIds ?? new System.Collections.Generic.List<string>())
                         _recentlyGeneratedCids.Remove(cid);
                     _isRefreshing = true;
