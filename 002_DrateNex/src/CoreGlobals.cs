@@ -59,7 +59,7 @@ namespace DrateNex
 
                 if (_cachedAssembly == null || currentModified > _lastModified)
                 {
-                    _cachedAssembly = Assembly.LoadFrom(dllPath);
+                    _cachedAssembly = Assembly.Load(File.ReadAllBytes(dllPath));
                     _lastModified = currentModified;
                 }
 
@@ -121,8 +121,9 @@ namespace DrateNex
                     return null;
                 }
 
-                string req = new AssemblyName(args.Name).Name!;
-                string candidate = Path.Combine(baseDir, req + ".dll");
+                var req = new AssemblyName(args.Name);
+                // A satellite (Garvetia.resources) lies in its culture's subfolder.
+                string candidate = Path.Combine(baseDir, req.CultureName ?? string.Empty, req.Name + ".dll");
                 if (File.Exists(candidate))
                 {
                     return Assembly.LoadFrom(candidate);
@@ -155,7 +156,7 @@ namespace DrateNex
                 if (!OperatingSystem.IsWindowsVersionAtLeast(6, 1))
                     throw new PlatformNotSupportedException("Registry lookup is supported on Windows 6.1+ only.");
 
-                RegistryKey? key = Registry.LocalMachine.OpenSubKey(
+                using RegistryKey? key = Registry.LocalMachine.OpenSubKey(
                     @$"SOFTWARE\{vendorName}\{appName}"
                 );
 
