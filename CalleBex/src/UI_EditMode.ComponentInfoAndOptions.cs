@@ -736,12 +736,12 @@ namespace CalleBex
 
         private void SliderDrainSpacing_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
-            // The slider value is rounded to whole millimetres before it is shown or stored.
-            int spacingMm = (int)Math.Round(e.NewValue);
+            // The slider value is rounded to whole metres before it is shown or stored.
+            int spacingMeters = (int)Math.Round(e.NewValue);
             if (txtDrainSpacing != null)
-                txtDrainSpacing.Text = spacingMm.ToString(CultureInfo.InvariantCulture);
+                txtDrainSpacing.Text = spacingMeters.ToString(CultureInfo.InvariantCulture);
 
-            double spacingFeet = spacingMm / 0.3048;
+            double spacingFeet = spacingMeters / 0.3048;
 
             if (_handler != null)
             {

@@ -34,22 +34,22 @@ namespace CalleBex
                 return;
 
             string raw = txtDrainSpacing.Text?.Trim();
-            double mm;
+            double meters;
             // Invariant culture goes first so "2500.5" parses on comma-decimal systems. Current
             // culture then accepts "2500,5". Unparseable or empty text keeps the slider's current
             // value.
-            if (!double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out mm)
-                && !double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out mm))
-                mm = sliderDrainSpacing.Value;
+            if (!double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out meters)
+                && !double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out meters))
+                meters = sliderDrainSpacing.Value;
 
             // Math.Round uses banker's rounding here, so 1234.5 becomes 1234 and 1235.5 becomes
             // 1236. The value is clamped into the slider range first, so the text and slider
             // always agree.
-            mm = Math.Round(Math.Max(sliderDrainSpacing.Minimum, Math.Min(sliderDrainSpacing.Maximum, mm)));
-            sliderDrainSpacing.Value = mm;
+            meters = Math.Round(Math.Max(sliderDrainSpacing.Minimum, Math.Min(sliderDrainSpacing.Maximum, meters)));
+            sliderDrainSpacing.Value = meters;
             // Rounded and clamped already, so the int cast cannot lose a fraction and the text
             // shows a plain integer.
-            txtDrainSpacing.Text = ((int)mm).ToString(System.Globalization.CultureInfo.InvariantCulture);
+            txtDrainSpacing.Text = ((int)meters).ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private void ChkShowOffsetCurve_Changed(object sender, RoutedEventArgs e)
