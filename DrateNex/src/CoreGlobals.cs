@@ -20,7 +20,7 @@ namespace DrateNex
         public static string DllPathDev = "";
 
         // Default application path (will be set dynamically during runtime)
-        public static string DllPathInstalled = GetAssemblyInstallPath_FromExecutingAssebly(assemblyName);
+        public static string DllPathInstalled = GetAssemblyInstallPath_FromExecutingAssembly(assemblyName);
 
         public static string PushedButtonCookie;
 
@@ -138,7 +138,7 @@ namespace DrateNex
         }
 
 
-        public static string GetAssemblyInstallPath_FromExecutingAssebly(string functionalDllFileName)
+        public static string GetAssemblyInstallPath_FromExecutingAssembly(string functionalDllFileName)
         {
             return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\" + functionalDllFileName + ".dll";
         }
