@@ -56,8 +56,10 @@ namespace CalleBex
             var newIds = CollectAllComponentIds(newRuns);
 
             // Old ComponentIds already handed over, so two new components can never take the same
-            // Revit element.
+            // Revit element. IDs carried over unchanged start out taken, so they keep their link.
             var consumed = new HashSet<string>();
+            foreach (var item in linkedOld)
+                if (newIds.Contains(item.ComponentId)) consumed.Add(item.ComponentId);
             foreach (var run in newRuns)
             {
                 foreach (var connector in run.Connectors ?? new List<IGutterComponent>())
