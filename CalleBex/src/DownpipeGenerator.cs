@@ -273,9 +273,9 @@ namespace CalleBex
             res = res ?? new GenerationResult();
             if (doc == null || downpipes == null || downpipes.Count == 0) return res;
 
-            // When the caller already holds an open transaction, each placement runs inline in it
-            // and a failure is not rolled back here. Otherwise every downpipe gets its own
-            // transaction, so one failure undoes only that downpipe.
+            // When the caller already holds an open transaction, each placement runs in a
+            // sub-transaction of it. Otherwise every downpipe gets its own transaction. Either way
+            // one failure undoes only that downpipe.
             bool hasOuterTransaction = doc.IsModifiable;
             var sym = ResolveSymbol(doc, res, crossSection);
 
@@ -291,16 +291,29 @@ namespace CalleBex
                 error = null;
                 if (hasOuterTransaction)
                 {
-                    try
+                    // A sub-transaction in the caller's transaction, so a failure after placement
+                    // rolls back only this downpipe and leaves no unrecorded instance behind.
+                    using (var subTx = new SubTransaction(doc))
                     {
-                        action();
-                        return true;
-                    }
-                    catch (Exception ex)
-                    {
-                        error = ex;
-                        ErrorLog.ReportError("EDIT-004", "DownpipeGenerator.ExecuteWriteAction(inline)", ex);
-                        return false;
+                        try
+                        {
+                            subTx.Start();
+                            action();
+                            subTx.Commit();
+                            return true;
+                        }
+                        catch (Exception ex)
+                        {
+                            try
+                            {
+                                if (subTx.GetStatus() == TransactionStatus.Started)
+                                    subTx.RollBack();
+                            }
+                            catch { }
+                            error = ex;
+                            ErrorLog.ReportError("EDIT-004", "DownpipeGenerator.ExecuteWriteAction(inline)", ex);
+                            return false;
+                        }
                     }
                 }
 

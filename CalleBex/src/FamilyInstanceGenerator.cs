@@ -114,7 +114,7 @@ namespace CalleBex
             if (doc == null || run == null) return res;
 
             // Whether the caller already owns a transaction. When it does, the per-element writes below run
-            // inline inside that transaction instead of in a transaction of our own.
+            // in sub-transactions of it instead of in a transaction of our own.
             bool hasOuterTransaction = doc.IsModifiable;
 
             string cross         = string.IsNullOrWhiteSpace(run.GutterCrossSection)    ? "T100" : run.GutterCrossSection;
@@ -225,8 +225,10 @@ namespace CalleBex
 
                         if (run?.ApplyMaterial == true)
                         {
+                            // Flashing follows the same mark order as its placement: the explicit
+                            // flashing mark, then the filter colour's mark, then the run's mark.
                             string mark = c.ComponentType == GutterComponentType.FlashingSegment
-                                ? (run.FlashingMaterialMark ?? run.MaterialMark)
+                                ? (run.FlashingMaterialMark ?? FlashingCatalog.ColorMarkFor(run.FlashingFilterColorName) ?? run.MaterialMark)
                                 : run.MaterialMark;
                             RunMaterialLibrary.ApplyMaterialToInstance(doc, inst, mark);
                         }
@@ -262,8 +264,17 @@ namespace CalleBex
                 error = null;
                 if (hasOuterTransaction)
                 {
-                    try { action(); return true; }
-                    catch (Exception ex) { error = ex; ErrorLog.ReportError("EDIT-005", "FamilyInstanceGenerator.ExecuteWriteAction(inline)", ex); return false; }
+                    // A sub-transaction in the caller's transaction, so a failure after placement
+                    // rolls back only this component and leaves no unrecorded instance behind.
+                    using (var subTx = new SubTransaction(d))
+                    {
+                        try { subTx.Start(); action(); subTx.Commit(); return true; }
+                        catch (Exception ex)
+                        {
+                            try { if (subTx.GetStatus() == TransactionStatus.Started) subTx.RollBack(); } catch { }
+                            error = ex; ErrorLog.ReportError("EDIT-005", "FamilyInstanceGenerator.ExecuteWriteAction(inline)", ex); return false;
+                        }
+                    }
                 }
                 // One transaction per element, so a failure rolls back only that component and the
                 // rest of the run continues.
@@ -409,13 +420,15 @@ namespace CalleBex
                     var planarP2 = new XYZ(p2.X, p2.Y, planarZ);
                     if (planarP1.DistanceTo(planarP2) > 1e-9)
                     {
+                        FamilyInstance? fiPlanar = null;
+                        SketchPlane? sketchPlane = null;
                         try
                         {
                             // Each work-plane placement creates its own SketchPlane element.
                             var plane = Plane.CreateByNormalAndOrigin(XYZ.BasisZ, planarP1);
-                            var sketchPlane = SketchPlane.Create(doc, plane);
+                            sketchPlane = SketchPlane.Create(doc, plane);
                             var planarLine = Line.CreateBound(planarP1, planarP2);
-                            var fiPlanar = doc.Create.NewFamilyInstance(sketchPlane.GetPlaneReference(), planarLine, sym);
+                            fiPlanar = doc.Create.NewFamilyInstance(sketchPlane.GetPlaneReference(), planarLine, sym);
                             if (fiPlanar != null)
                             {
                                 FlashingRoofAngleCalculator.ApplyRoofAngle(doc, fs, fiPlanar);
@@ -423,7 +436,11 @@ namespace CalleBex
                                 return fiPlanar;
                             }
                         }
-                        catch { /* fall through to level-hosted placement */ }
+                        // Only a failed placement falls through to level-hosted placement. A failure
+                        // after the instance exists goes to the caller, which rolls the component back.
+                        catch when (fiPlanar == null) { /* fall through to level-hosted placement */ }
+                        // The failed placement's sketch plane hosts nothing, so it is removed.
+                        if (sketchPlane != null) try { doc.Delete(sketchPlane.Id); } catch { }
                     }
                 }
 
